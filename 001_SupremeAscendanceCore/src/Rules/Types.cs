@@ -1,0 +1,8 @@
+namespace SupremeAscendance.Core.Rules;
+
+/// <summary>
+/// Records compare by value, so commands with equal fields are equal.
+/// </summary>
+public abstract record Command;
+public sealed record PlaceArmies(int Territory, int Count) : Command;
+public sealed record EndReinforce : Command;
