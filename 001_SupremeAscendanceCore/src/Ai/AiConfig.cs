@@ -1,8 +1,5 @@
 namespace SupremeAscendance.Core.Ai;
 
-/// <summary>The move search the computer plays with: a greedy one-ply choice or Monte Carlo rollouts.</summary>
-public enum SearchKind { Greedy, MonteCarlo }
-
 /// <summary>The AI's search budget. Default = Greedy with a one-ply lookahead.</summary>
 public sealed record AiConfig(int Lookahead, SearchKind Search = SearchKind.Greedy, int Rollouts = 32, int Horizon = 16, int WorkCap = 6000)
 {

@@ -4,5 +4,3 @@ namespace SupremeAscendance.Core.Rules;
 /// Records compare by value, so commands with equal fields are equal.
 /// </summary>
 public abstract record Command;
-public sealed record PlaceArmies(int Territory, int Count) : Command;
-public sealed record EndReinforce : Command;

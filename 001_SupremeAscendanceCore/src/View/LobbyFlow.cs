@@ -4,10 +4,6 @@ namespace SupremeAscendance.Core.View;
 /// Solo goes straight to InGame. Host, Join, GoToWar and Reconnect all wait in Connecting, and the
 /// reply picks the outcome: Joined, Started or WarJoined.
 /// </summary>
-public enum LobbyState { MainMenu, Connecting, AwaitingStart, InGame, InWar }
-
-public enum LobbyEvent { Solo, Host, Join, GoToWar, Reconnect, Joined, Started, WarJoined, Rejected, Disconnected, BackToMenu }
-
 public static class LobbyFlow
 {
     /// Unknown pairs return the state unchanged.

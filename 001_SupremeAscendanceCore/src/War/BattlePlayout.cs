@@ -28,7 +28,7 @@ public static class BattlePlayout
         {
             // Stops a game that never ends; at most turnCap turns run before this throws.
             if (++turns > turnCap) throw new InvalidOperationException($"battle did not finish within {turnCap} turns");
-            st = TurnDriver.PlayTurn(e, st, sides[st.CurrentPlayer]).Next;
+            st = TurnDriver.PlayTurn(e, st, sides[st.CurrentPlayer]).State;
         }
         // A null winner goes to the AI too.
         return st.Winner is { Value: 0 } ? Faction.Human : Faction.Ai;
