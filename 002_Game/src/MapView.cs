@@ -9,6 +9,7 @@ using SupremeAscendance.Net;
 using SupremeAscendance.Core.War;
 using SupremeAscendance.Core.Cognitive;
 using SupremeAscendance.Core.View;
+using SupremeAscendance.Game;
 
 public partial class MapView : Node2D
 {
@@ -16,7 +17,7 @@ public partial class MapView : Node2D
     private readonly ScoresRenderer _scoresRenderer = new();
     private readonly IGameEngine _engine = new GameEngine();
     private ulong _seed = 12345;
-    private const string ServerUrl = "wss://play-host.example/play";
+    private static readonly string ServerUrl = Setting("SUPREME_SERVER_URL", "wss://play-host.example/play");
     private const int OnlinePlayers = 3;
     private GameState? _state;
     private IStrategy?[]? _ai;
@@ -79,7 +80,7 @@ public partial class MapView : Node2D
     private Label? _lobbyStatus;
     private Label? _updateBanner;
     private UpdateChecker? _updateChecker;
-    private const string VersionUrl = "https://play-host.example/version.json";
+    private static readonly string VersionUrl = Setting("SUPREME_VERSION_URL", "https://play-host.example/version.json");
     private int _latestKnownVersion = UpdateChecker.VersionCode;
     private string? _savedCode;
     private int _savedSeat;
@@ -97,10 +98,18 @@ public partial class MapView : Node2D
     private const string ResetConfirmText = "This permanently deletes the cognitive scores stored on this device and starts a fresh, unlinked history under a new anonymous id.\n\n" +
         "Data already sent to the server stays anonymous and can no longer be linked to your new id.\n\nThis cannot be undone.";
 
+    /// An environment setting, or the fallback when it is empty or unset, so a run can point the
+    /// client at another server.
+    private static string Setting(string name, string fallback)
+    {
+        string value = OS.GetEnvironment(name);
+        return value.Length > 0 ? value : fallback;
+    }
+
     /// <summary>
-    /// The ordering of LobbyState matters: every state below Playing counts as lobby.
+    /// The ordering of LobbyState matters: every state below InGame counts as lobby.
     /// </summary>
-    private bool InLobby => _lobbyState < LobbyState.Playing;
+    private bool InLobby => _lobbyState < LobbyState.InGame;
 
     public override void _Ready()
     {
@@ -113,7 +122,7 @@ public partial class MapView : Node2D
         _session.Started = (state) =>
         {
             _state = state;
-            Fire(LobbyEvent.GameStarted);
+            Fire(LobbyEvent.Started);
         };
         _session.Applied = (state) =>
         {
@@ -136,7 +145,7 @@ public partial class MapView : Node2D
             // start; -1 for queued means not queued anywhere.
             _iHostMyNode = queued >= 0 && queuedSeat == 0;
             UploadPending();
-            Fire(LobbyEvent.WarSeated);
+            Fire(LobbyEvent.WarJoined);
         };
         _session.WarRefreshed = (view, present) =>
         {
@@ -171,7 +180,7 @@ public partial class MapView : Node2D
                 _suppressReject = false;
                 return;
             }
-            Fire(LobbyEvent.ServerRejected);
+            Fire(LobbyEvent.Rejected);
             // Rejects go to the lobby status line only while in the lobby; in a game they show as
             // the last action on the board.
             if (InLobby)
@@ -304,7 +313,7 @@ public partial class MapView : Node2D
         _lastFrom = _lastTo = -1;
         _lastAction = "";
         UploadPending();          // a dropped profile upload recovers on the next join
-        Fire(LobbyEvent.SeatAccepted);
+        Fire(LobbyEvent.Joined);
         if (isHost)
         {
             _startButton!.Visible = true;
@@ -574,13 +583,13 @@ public partial class MapView : Node2D
     {
         IReadOnlyList<ProfileRecord> profiles = ClientStorage.LoadProfiles(ClientStorage.Token());
         // Null mode means All, so solo and online games are both charted.
-        GameMode? mode = _selMode == 1 ? GameMode.Solo : (_selMode == 2 ? GameMode.Online : (GameMode?)null);
+        GameMode? mode = _selMode == 1 ? GameMode.PveSolo : (_selMode == 2 ? GameMode.Pvp : (GameMode?)null);
         string modeLabel = _selMode == 1 ? "PvE" : (_selMode == 2 ? "PvP" : "All");
         // The fatigue view uses no reference, so it is scaled to its own data rather than 0–100.
         if (_selTime == 1)
         {
             // Fatigue: within-session, sample-ordered — no reference frame of any kind.
-            var points = ScoresView.FatigueSeries(profiles, mode);
+            var points = ScoresView.FatigueSeries(profiles, mode, false);
             (float low, float high) = AutoRange(points);
             return (points, low, high, null, "Within-session fatigue", "decision-quality slope · " + modeLabel);
         }
@@ -807,7 +816,7 @@ public partial class MapView : Node2D
         // Solo profiles are sent, and the rest are not sent here.
         for (int i = ClientStorage.UploadedCount(); i < profiles.Count; i++)
         {
-            if (profiles[i].Mode == GameMode.Solo)
+            if (profiles[i].Mode == GameMode.PveSolo)
             {
                 _session!.Send(new UploadProfile(profiles[i]));
             }
@@ -834,6 +843,17 @@ public partial class MapView : Node2D
         StyleLobbyButton(b, primary);
         b.Pressed += onPressed;
         return b;
+    }
+
+    private static void StyleLobbyButton(Button b, bool primary)
+    {
+        StyleBoxFlat box = primary ? ButtonStyle(Gold, Gold) : ButtonStyle(Navy, Steel);
+        b.AddThemeStyleboxOverride("normal", box);
+        b.AddThemeStyleboxOverride("hover", box);
+        b.AddThemeStyleboxOverride("pressed", box);
+        b.AddThemeColorOverride("font_color", primary ? OnGold : Ink);
+        b.AddThemeColorOverride("font_hover_color", primary ? OnGold : Ink);
+        b.AddThemeColorOverride("font_pressed_color", primary ? OnGold : Ink);
     }
 
     private static void StyleLineEdit(LineEdit e)
@@ -867,7 +887,7 @@ public partial class MapView : Node2D
         _online = false;
         _mySeat = 0;
         NewGame(_seed);
-        Fire(LobbyEvent.SoloChosen);
+        Fire(LobbyEvent.Solo);
     }
 
     private void OnHost()
@@ -890,7 +910,7 @@ public partial class MapView : Node2D
     {
         _online = true;
         _startButton!.Visible = false;
-        Fire(action == "create" ? LobbyEvent.HostChosen : (action == "rejoin" ? LobbyEvent.Reconnected : LobbyEvent.JoinChosen));
+        Fire(action == "create" ? LobbyEvent.Host : (action == "rejoin" ? LobbyEvent.Reconnect : LobbyEvent.Join));
         _session!.Begin(action, code, seat);
     }
 
@@ -906,8 +926,8 @@ public partial class MapView : Node2D
         _warView = null;
         _warQueuedNode = null;
         _iHostMyNode = false;
-        Fire(LobbyEvent.GoToWarChosen);
-        _session!.Begin("war", null);
+        Fire(LobbyEvent.GoToWar);
+        _session!.Begin("war", null, 0);
     }
 
     private void WarInput(InputEvent @event)
@@ -998,7 +1018,7 @@ public partial class MapView : Node2D
     private void OnBackToMenu()
     {
         // Leaving mid-queue: withdraw the request instead of dropping the connection.
-        if (_lobbyState == LobbyState.WarLobby && !_battleActive && _warQueuedNode is int queued)
+        if (_lobbyState == LobbyState.InWar && !_battleActive && _warQueuedNode is int queued)
         {
             // The server may reject the withdrawal, for example when the battle has already begun;
             // the flag swallows exactly one reject so no error appears in the lobby.
@@ -1021,7 +1041,7 @@ public partial class MapView : Node2D
     private void NewGame(ulong seed)
     {
         Map map = new MapGenerator().Generate(MapConfig.Default with { Seed = seed });
-        _state = GameSetup.Create(map, 3, seed);
+        _state = GameSetup.Create(map, 3, seed, RulesConfig.Default);
         _ai = new IStrategy?[] { null, new AggressiveStrategy(), new OpportunistStrategy() };
         _selection = null;
         _holdTerritory = -1;
@@ -1157,9 +1177,9 @@ public partial class MapView : Node2D
         if (_state == null || _state!.Winner != null) return false;
         // Offline, a null entry in the AI array marks a human seat.
         if (!_online) return _ai![_state.CurrentPlayer] == null;
-        // In war battles the lobby state stays at WarLobby, so an active battle also counts as a
+        // In war battles the lobby state stays at InWar, so an active battle also counts as a
         // live game.
-        return (_lobbyState == LobbyState.Playing || _battleActive) && _mySeat == _state.CurrentPlayer;
+        return (_lobbyState == LobbyState.InGame || _battleActive) && _mySeat == _state.CurrentPlayer;
     }
 
     private void UpdateUi()
@@ -1168,8 +1188,8 @@ public partial class MapView : Node2D
         _controls.Visible = !InLobby;
         _options!.Visible = !InLobby;
         _newMapButton!.Visible = !_online;
-        _warHelpButton!.Visible = _lobbyState == LobbyState.WarLobby;
-        _codeButton!.Visible = _lobbyState == LobbyState.Playing && _online;
+        _warHelpButton!.Visible = _lobbyState == LobbyState.InWar;
+        _codeButton!.Visible = _lobbyState == LobbyState.InGame && _online;
         bool live = !InLobby && IsMyTurn();
         _nextButton!.Visible = live;
         if (!live) return;
@@ -1226,7 +1246,7 @@ public partial class MapView : Node2D
     {
         if (InLobby) return;
         // The war map takes clicks only between battles; during a battle input goes to the board.
-        if (_lobbyState == LobbyState.WarLobby && !_battleActive) { WarInput(@event); return; }
+        if (_lobbyState == LobbyState.InWar && !_battleActive) { WarInput(@event); return; }
         if (_online) { OnlineInput(@event); return; }
         if (@event is InputEventKey ke && ke.Pressed && !ke.Echo && ke.Keycode == Key.R)
         {
@@ -1364,7 +1384,7 @@ public partial class MapView : Node2D
             DrawMenuBackground();
             return;
         }
-        if (_lobbyState == LobbyState.WarLobby && !_battleActive)
+        if (_lobbyState == LobbyState.InWar && !_battleActive)
         {
             _warRenderer.Draw(this, _warView, _warQueuedNode ?? -1, _iHostMyNode, _warPresent);
         }

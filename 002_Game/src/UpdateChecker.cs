@@ -4,6 +4,9 @@ using Godot;
 /// <summary>Fetches version.json once and reports what it declared.</summary>
 public sealed partial class UpdateChecker : Node
 {
+    /// <summary>This client's own version; a declared version above it raises the update notice.</summary>
+    public const int VersionCode = 1;
+
     /// <summary>Fires once with the declared version, or not at all: a failed check is not an
     /// error shown to the player, it is simply no notice.</summary>
     public Action<int> LatestVersion;
