@@ -8,6 +8,13 @@ using System.Net.WebSockets;
 
 namespace Godot;
 
+/// <summary>The sockets and requests under way. While there are any, each frame takes its real time,
+/// as in the engine, so what the network brings arrives within the frames waited for it.</summary>
+internal static class NetworkActivity
+{
+    public static readonly HashSet<object> Active = new();
+}
+
 public class PacketPeer : RefCounted
 {
     private protected readonly Queue<byte[]> Packets = new();
@@ -43,6 +50,7 @@ public class WebSocketPeer : PacketPeer
         _cancel = new CancellationTokenSource();
         _sending = Task.CompletedTask;
         _state = State.Connecting;
+        NetworkActivity.Active.Add(this);
         _ = Run(_socket, uri, _cancel.Token);
         return Error.Ok;
     }
@@ -66,6 +74,10 @@ public class WebSocketPeer : PacketPeer
             else if (_state != State.Closing || (State)arrived.Item == State.Closed)
             {
                 _state = (State)arrived.Item;
+            }
+            if (_state == State.Closed)
+            {
+                NetworkActivity.Active.Remove(this);
             }
         }
     }
@@ -171,6 +183,7 @@ public partial class HttpRequest : Node
             return Error.InvalidParameter;
         }
         _pending = Get(uri);
+        NetworkActivity.Active.Add(this);
         return Error.Ok;
     }
 
@@ -181,6 +194,7 @@ public partial class HttpRequest : Node
             return;
         }
         _pending = null;
+        NetworkActivity.Active.Remove(this);
         var (result, code, headers, body) = done.Result;
         RequestCompleted?.Invoke((long)result, code, headers, body);
     }

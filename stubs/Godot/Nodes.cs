@@ -155,7 +155,8 @@ public class Window : Viewport
     internal override Vector2 VisibleSize => new(_size.X, _size.Y);
 }
 
-/// <summary>The main loop: the host calls <see cref="Step"/> once per frame, as the engine does.</summary>
+/// <summary>The main loop: the host calls <see cref="Step"/> once per frame, as the engine does. Frames
+/// run as fast as they can, except while the network is in use.</summary>
 public class SceneTree : GodotObject
 {
     private readonly List<SceneTreeTimer> _timers = new();
@@ -205,6 +206,10 @@ public class SceneTree : GodotObject
         foreach (var node in Root.Subtree())
         {
             (node as CanvasItem)?.RedrawIfQueued();
+        }
+        if (NetworkActivity.Active.Count > 0)
+        {
+            Thread.Sleep(TimeSpan.FromSeconds(delta));
         }
     }
 
