@@ -8,11 +8,11 @@ using System.Net.WebSockets;
 
 namespace Godot;
 
-/// <summary>The sockets and requests under way. While there are any, each frame takes its real time,
-/// as in the engine, so what the network brings arrives within the frames waited for it.</summary>
+/// <summary>Set when a frame polled a socket or request still under way. Such a frame takes its real
+/// time, as in the engine, so what the network brings arrives within the frames waited for it.</summary>
 internal static class NetworkActivity
 {
-    public static readonly HashSet<object> Active = new();
+    public static bool InFrame;
 }
 
 public class PacketPeer : RefCounted
@@ -50,7 +50,6 @@ public class WebSocketPeer : PacketPeer
         _cancel = new CancellationTokenSource();
         _sending = Task.CompletedTask;
         _state = State.Connecting;
-        NetworkActivity.Active.Add(this);
         _ = Run(_socket, uri, _cancel.Token);
         return Error.Ok;
     }
@@ -60,6 +59,7 @@ public class WebSocketPeer : PacketPeer
     /// <summary>Moves what arrived since the last call into the state and the packet queue.</summary>
     public void Poll()
     {
+        NetworkActivity.InFrame |= _state != State.Closed;
         while (_arrived.TryDequeue(out var arrived))
         {
             // A socket replaced by a later ConnectToUrl no longer speaks for this peer.
@@ -74,10 +74,6 @@ public class WebSocketPeer : PacketPeer
             else if (_state != State.Closing || (State)arrived.Item == State.Closed)
             {
                 _state = (State)arrived.Item;
-            }
-            if (_state == State.Closed)
-            {
-                NetworkActivity.Active.Remove(this);
             }
         }
     }
@@ -183,18 +179,17 @@ public partial class HttpRequest : Node
             return Error.InvalidParameter;
         }
         _pending = Get(uri);
-        NetworkActivity.Active.Add(this);
         return Error.Ok;
     }
 
     internal override void EngineProcess(double delta)
     {
+        NetworkActivity.InFrame |= _pending != null;
         if (_pending is not { IsCompleted: true } done)
         {
             return;
         }
         _pending = null;
-        NetworkActivity.Active.Remove(this);
         var (result, code, headers, body) = done.Result;
         RequestCompleted?.Invoke((long)result, code, headers, body);
     }

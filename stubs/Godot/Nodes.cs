@@ -181,6 +181,7 @@ public class SceneTree : GodotObject
     /// <summary>One frame of <paramref name="delta"/> seconds.</summary>
     public void Step(double delta)
     {
+        NetworkActivity.InFrame = false;
         foreach (var timer in _timers.ToArray())
         {
             timer.TimeLeft -= delta;
@@ -207,7 +208,7 @@ public class SceneTree : GodotObject
         {
             (node as CanvasItem)?.RedrawIfQueued();
         }
-        if (NetworkActivity.Active.Count > 0)
+        if (NetworkActivity.InFrame)
         {
             Thread.Sleep(TimeSpan.FromSeconds(delta));
         }
