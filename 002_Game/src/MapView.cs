@@ -17,7 +17,7 @@ public partial class MapView : Node2D
     private readonly ScoresRenderer _scoresRenderer = new();
     private readonly IGameEngine _engine = new GameEngine();
     private ulong _seed = 12345;
-    private static readonly string ServerUrl = Setting("SUPREME_SERVER_URL", "wss://play-host.example/play");
+    private static string ServerUrl => Setting("SUPREME_SERVER_URL", "wss://play-host.example/play");
     private const int OnlinePlayers = 3;
     private GameState? _state;
     private IStrategy?[]? _ai;
@@ -80,7 +80,7 @@ public partial class MapView : Node2D
     private Label? _lobbyStatus;
     private Label? _updateBanner;
     private UpdateChecker? _updateChecker;
-    private static readonly string VersionUrl = Setting("SUPREME_VERSION_URL", "https://play-host.example/version.json");
+    private static string VersionUrl => Setting("SUPREME_VERSION_URL", "https://play-host.example/version.json");
     private int _latestKnownVersion = UpdateChecker.VersionCode;
     private string? _savedCode;
     private int _savedSeat;
