@@ -6,5 +6,5 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export SUPREME_SERVER_URL="${SUPREME_SERVER_URL:-ws://127.0.0.1:5080/play}"
 export SUPREME_VERSION_URL="${SUPREME_VERSION_URL:-http://127.0.0.1:5080/version.json}"
-dotnet build stubs/GameHost/GameHost.csproj -nologo -v q "-clp:ErrorsOnly;NoSummary" >&2
+build=$(dotnet build stubs/GameHost/GameHost.csproj -nologo -v q 2>&1) || { echo "$build" >&2; exit 1; }
 exec dotnet stubs/GameHost/bin/Debug/net10.0/GameHost.dll "$@"
