@@ -138,7 +138,7 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         };
         session.BattleUpdate = (node, s) => (battleNode, battle) = (node, s);
         session.ProfileReceived = r => received = r;
-        session.Begin("war", null, 0);
+        session.Begin("war", null!, 0);
         var strategy = new OpportunistStrategy();
         GameState? state = null;
         for (var until = DateTime.Now.AddSeconds(20); received == null && DateTime.Now < until;)

@@ -1,7 +1,9 @@
 using System.Net.WebSockets;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
+using SupremeAscendance.Core.Maps;
 using SupremeAscendance.Core.Rules;
+using SupremeAscendance.Core.View;
 using SupremeAscendance.Core.War;
 using SupremeAscendance.Net;
 using SupremeAscendance.Server;
@@ -53,7 +55,7 @@ public sealed class Wire : IDisposable
             text.Append(Encoding.UTF8.GetString(buffer, 0, received.Count));
         }
         while (!received.EndOfMessage);
-        return Assert.IsType<T>(ProtocolCodec.DecodeServer(text.ToString()));
+        return Assert.IsAssignableFrom<T>(ProtocolCodec.DecodeServer(text.ToString()));
     }
 
     /// <summary>Sends and returns the reason of the rejection it must get.</summary>
@@ -113,5 +115,49 @@ public sealed class ServerTests : IDisposable
         Assert.Equal("node is not AI-held", player.Refused(new ProposeWarCommand(new QueueAt(held, 0))));
         Assert.Equal("no humans queued", player.Refused(new ProposeWarCommand(new StartBattle(held))));
         Assert.Equal("only the server resolves battles and presses", player.Refused(new ProposeWarCommand(new Pressure(held))));
+    }
+
+    [Fact]
+    public void LostBattlesArePressedBackUntilTheWarIsOverAndTheNextOpens()
+    {
+        using var player = new Wire(_server);
+        player.Send(new ListWars());
+        string code = player.Next<WarList>().Wars[0].Code;
+        player.Send(new JoinWar(code, new PlayerToken("p")));
+        ulong seed = player.Next<WarJoined>().Seed;
+        var map = new MapGenerator().Generate(MapConfig.Default with { Seed = seed });
+        var war = player.Next<WarUpdated>().State;
+        for (int battle = 0; war.Winner == null; battle++)
+        {
+            Assert.True(battle < 60, "the war never ended");
+            var view = new WarView(map, war.Ownership, war.QueueCounts, war.Pressure, null);
+            int node = Enumerable.Range(0, view.NodeCount).First(view.IsContestable);
+            player.Send(new ProposeWarCommand(new QueueAt(node, 0)));
+            player.Send(new ProposeWarCommand(new StartBattle(node)));
+            // The human only places and passes, so each battle goes to the AI, and each answer is a press.
+            for (bool over = false; ;)
+            {
+                var m = player.Next<ServerMessage>();
+                if (over && m is WarUpdated u)
+                {
+                    war = u.State;
+                    break;
+                }
+                if (m is not WarBattle { State: var s }) continue;
+                over = s.Winner != null || s.Drawn;
+                if (over || s.CurrentPlayer != 0) continue;
+                player.Send(new ProposeCommand(s.Phase switch
+                {
+                    Phase.Reinforce => new PlaceArmies(s.Territories.First(t => t.Owner == 0).TerritoryId, s.PendingReinforcements),
+                    Phase.Attack => new EndAttack(),
+                    _ => new EndTurn(),
+                }));
+            }
+            Assert.Equal(Faction.Ai, war.Ownership[node]);
+        }
+        var concluded = player.Next<WarConcluded>();
+        Assert.Equal(Faction.Ai, concluded.Winner);
+        player.Send(new JoinWar(concluded.NextCode, new PlayerToken("p")));
+        Assert.NotEqual(seed, player.Next<WarJoined>().Seed);
     }
 }
