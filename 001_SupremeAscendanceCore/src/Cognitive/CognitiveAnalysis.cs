@@ -68,9 +68,9 @@ public static class CognitiveAnalysis
         }
 
         return seats.Select(t => new CognitiveProfile(
-            Share(t.AttackOdds, t.AttackOdds.Count),
-            Share(t.Placements, t.Placements.Count),
-            Share(t.Captures, t.Captures.Count),
+            Share(t.AttackOdds),
+            Share(t.Placements),
+            Share(t.Captures),
             timed ? new TimingProfile(t.ThinkMs.Count, Median(t.ThinkMs)) : null,
             new FatigueProfile(Slope(t.AttackOdds), timed ? Slope(t.ThinkMs.Select(ms => (double)ms).ToList()) : null))).ToList();
     }
@@ -134,8 +134,8 @@ public static class CognitiveAnalysis
     }
 
     /// <summary>The mean of the observations, or NA without any.</summary>
-    private static DomainScore Share(List<double> values, int observations) =>
-        observations == 0 ? DomainScore.NA : DomainScore.Of(values.Average(), observations);
+    private static DomainScore Share(List<double> values) =>
+        values.Count == 0 ? DomainScore.NA : DomainScore.Of(values.Average(), values.Count);
 
     private static double Median(List<long> values)
     {
