@@ -31,6 +31,28 @@ public abstract class UserDirTest : IDisposable
         Environment.SetEnvironmentVariable("GODOT_USER_DIR", null);
         Directory.Delete(_userDir, true);
     }
+
+    /// <summary>Runs game time until the screen shows <paramref name="text"/>, and returns that screen.</summary>
+    protected static string Until(GameHost game, string text)
+    {
+        for (int i = 0; i < 50; i++)
+        {
+            string screen = game.Run("screen");
+            if (screen.Contains(text)) return screen;
+            game.Run("wait 0.1");
+        }
+        throw new TimeoutException($"never shown: {text}\n{game.Run("screen")}");
+    }
+
+    /// <summary>Holds the player's first territory for <paramref name="seconds"/>, until every reinforcement is placed.</summary>
+    protected static void PlaceAll(GameHost game, double seconds = 1.2)
+    {
+        string screen = Until(game, "Place");
+        string own = Regex.Match(screen, "#(\\w+) \"P\\d \\(you\\)\"").Groups[1].Value;
+        var at = Regex.Match(screen, $"circle \\((\\S+), (\\S+)\\) r=1\\d\\.\\d #{own}");
+        game.Run(FormattableString.Invariant($"hold {at.Groups[1].Value} {at.Groups[2].Value} {seconds}"));
+        Until(game, "End attack");
+    }
 }
 
 [Collection("GodotUserDir")]
@@ -60,7 +82,7 @@ public sealed class GameTests : UserDirTest
     public void SoloTurnPlacesAttacksEndsAndTheAisAnswer()
     {
         var host = Solo("Play without tracking");
-        PlaceAll(host);
+        PlaceAll(host, 4);
         Assert.True(AttackOnce(host), "no attack was made from any own territory");
         host.Run("key Enter");
         Assert.Equal("", host.Run("press End turn"));
@@ -82,7 +104,7 @@ public sealed class GameTests : UserDirTest
         // The human places and attacks once a turn; the game runs to its end.
         while (!Regex.IsMatch(screen = WaitForMyTurn(host), "Victory|Defeat|Stalemate"))
         {
-            PlaceAll(host);
+            PlaceAll(host, 4);
             AttackOnce(host);
             host.Run("key Space");
             host.Run("key Space");
@@ -124,14 +146,6 @@ public sealed class GameTests : UserDirTest
             host.Run("wait 1");
         }
         throw new TimeoutException("the AIs never handed the turn back");
-    }
-
-    /// <summary>Holds the first own territory until every reinforcement is placed, which ends the phase.</summary>
-    private static void PlaceAll(GameHost host)
-    {
-        var (x, y, _) = Dots(host.Run("screen"), own: true).First();
-        host.Run(Invariant($"hold {x} {y} 4"));
-        Assert.Contains("button \"End attack ▶\"", host.Run("screen"));
     }
 
     /// <summary>From each own territory in turn, clicks every enemy one until an attack is made.</summary>

@@ -199,28 +199,6 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         return game;
     }
 
-    /// <summary>Runs game time until the screen shows <paramref name="text"/>, and returns that screen.</summary>
-    private static string Until(GameHost game, string text)
-    {
-        for (int i = 0; i < 50; i++)
-        {
-            string screen = game.Run("screen");
-            if (screen.Contains(text)) return screen;
-            game.Run("wait 0.1");
-        }
-        throw new TimeoutException($"never shown: {text}\n{game.Run("screen")}");
-    }
-
-    /// <summary>Holds the player's first territory until every reinforcement is placed.</summary>
-    private static void PlaceAll(GameHost game)
-    {
-        string screen = Until(game, "Place");
-        string own = Regex.Match(screen, "#(\\w+) \"P\\d \\(you\\)\"").Groups[1].Value;
-        var at = Regex.Match(screen, $"circle \\((\\S+), (\\S+)\\) r=1\\d\\.\\d #{own}");
-        game.Run($"hold {at.Groups[1].Value} {at.Groups[2].Value} 1.2");
-        Until(game, "End attack");
-    }
-
     /// <summary>Taps the AI's nodes on the war map until one queues; returns its "x y".</summary>
     private static string QueueAtFrontier(GameHost game)
     {
