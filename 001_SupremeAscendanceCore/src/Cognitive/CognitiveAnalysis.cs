@@ -91,12 +91,9 @@ public static class CognitiveAnalysis
     {
         var region = new int[map.Territories.Count];
         for (var i = 0; i < map.Root.Children.Count; i++)
-            foreach (var m in Members(map.Root.Children[i])) region[m] = i;
+            foreach (var m in Reinforcement.Members(map.Root.Children[i])) region[m] = i;
         return region;
     }
-
-    private static IEnumerable<int> Members(Group g) =>
-        g.Children.Count == 0 ? g.Members : g.Children.SelectMany(Members);
 
     /// <summary>The seat's chokepoints (a neighbour in another region) that border an enemy alliance.</summary>
     private static HashSet<int> GuardedChokepoints(GameState s, int[] region, int seat)

@@ -67,7 +67,7 @@ internal static class Reinforcement
         }
     }
 
-    private static IEnumerable<int> Members(Group group)
+    internal static IEnumerable<int> Members(Group group)
     {
         // Only leaves contribute members; a group with children ignores its own Members list.
         if (group.Children.Count == 0)
