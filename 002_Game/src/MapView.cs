@@ -1017,7 +1017,7 @@ public partial class MapView : Node2D
 
     private void OnBackToMenu()
     {
-        // Leaving mid-queue: withdraw the request instead of dropping the connection.
+        // Leaving mid-queue: withdraw the request before dropping the connection.
         if (_lobbyState == LobbyState.InWar && !_battleActive && _warQueuedNode is int queued)
         {
             // The server may reject the withdrawal, for example when the battle has already begun;
@@ -1025,10 +1025,7 @@ public partial class MapView : Node2D
             _suppressReject = true;       // a reject of our own withdrawal: say nothing
             _session!.Send(new ProposeWarCommand(new Dequeue(queued, _warHuman)));
         }
-        else
-        {
-            _session!.Close();
-        }
+        _session!.Close();
         _online = false;
         ClientStorage.ClearSession();     // deliberate leave: no reconnect offer next launch
         Fire(LobbyEvent.BackToMenu);

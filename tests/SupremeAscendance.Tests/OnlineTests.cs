@@ -94,6 +94,13 @@ public sealed class OnlineTests : UserDirTest, IDisposable
 
         var node = QueueAtFrontier(game);
         game.Run("press Lobby");
+        // Back in the lobby the game is gone from the war: another player there counts only itself.
+        int present = 0;
+        var other = new OnlineSession(_server.Play, 3) { Token = new PlayerToken("other"), WarRefreshed = (_, p) => present = p };
+        other.Begin("war", null!, 0);
+        for (var until = DateTime.Now.AddSeconds(5); present != 1 && DateTime.Now < until;) other.Process();
+        Assert.Equal(1, present);
+        other.Close();
         game.Run("press Go to war");
         Until(game, "Tap a glowing frontier node");
 
