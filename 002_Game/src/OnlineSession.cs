@@ -202,6 +202,7 @@ public sealed class OnlineSession
 
     private void OnJoined(Joined j)
     {
+        Token = j.Token;
         var map = new MapGenerator().Generate(MapConfig.Default with { Seed = j.Seed });
         // sortIndex is null: the server derived the order from the seed and stamped it
         // into the first snapshot, which replaces these turn orders anyway.

@@ -164,7 +164,7 @@ public sealed class Room : Table
         Seats[seat] = c;
         c.Room = this;
         c.Seat = seat;
-        c.Send(new Joined(Code, seat, Players, Seed));
+        c.Send(new Joined(Code, seat, Players, Seed, c.Token));
         if (Started) c.Send(new Started(Snapshot(State!)));
         foreach (var other in Audience.Where(o => o != c)) other.Send(new PlayerJoined(seat, Players));
         Play();

@@ -66,7 +66,7 @@ public sealed class OnlineTests : UserDirTest, IDisposable
     {
         var first = Game();
         first.Run("press Host");
-        Until(first, "you are seat 0");
+        string code = Regex.Match(Until(first, "you are seat 0"), "Room (\\w+) —").Groups[1].Value;
         first.Run("press Start");
         Until(first, "Place");
 
@@ -74,6 +74,16 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         Until(restarted, "Reconnect to your game");
         restarted.Run("press ⟳ Reconnect");
         Assert.Contains("P1 (you)", Until(restarted, "Place"));
+
+        // A session given no token keeps the one its Joined frame brings, and rejoins its seat with it.
+        int seat = -1, joins = 0;
+        var guest = new OnlineSession(_server.Play, 3) { Joined = (_, _, s, _) => (seat, joins) = (s, joins + 1) };
+        guest.Begin("join", code, 0);
+        for (var until = DateTime.Now.AddSeconds(5); joins < 1 && DateTime.Now < until;) guest.Process();
+        guest.Begin("rejoin", code, seat);
+        for (var until = DateTime.Now.AddSeconds(5); joins < 2 && DateTime.Now < until;) guest.Process();
+        Assert.Equal(2, joins);
+        guest.Close();
 
         ClientStorage.SaveSession("GONE1", 0);
         var later = Game();

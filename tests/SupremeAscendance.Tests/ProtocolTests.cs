@@ -51,7 +51,7 @@ public class ProtocolTests
         var snapshot = Snapshot();
         ServerMessage[] received =
         [
-            new Joined("ABCD", 1, 3, 12345), new PlayerJoined(2, 3), new PlayerLeft(2, 2), new Started(snapshot), new Applied(snapshot),
+            new Joined("ABCD", 1, 3, 12345, token), new PlayerJoined(2, 3), new PlayerLeft(2, 2), new Started(snapshot), new Applied(snapshot),
             new Rejected("not your turn"), new SessionStatus(true), new WarList([new WarListing("W1"), new WarListing("W2")]),
             new WarJoined(ulong.MaxValue, 1, -1, 0),
             new WarUpdated(new WarSnapshot([Faction.Human, Faction.Ai], [2, 0], [0, 3], null), 4),

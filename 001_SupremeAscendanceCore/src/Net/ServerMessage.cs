@@ -6,8 +6,11 @@ namespace SupremeAscendance.Net;
 /// <summary>Everything the server may send. Each frame also carries the version the server declares (see <see cref="ProtocolCodec"/>).</summary>
 public abstract record ServerMessage;
 
-/// <summary>A seat in room <paramref name="Code"/>; the map and the deal follow from <paramref name="Seed"/>.</summary>
-public sealed record Joined(string Code, int Seat, int Players, ulong Seed) : ServerMessage;
+/// <summary>
+/// A seat in room <paramref name="Code"/>, held for <paramref name="Token"/>; the map and the deal follow from
+/// <paramref name="Seed"/>.
+/// </summary>
+public sealed record Joined(string Code, int Seat, int Players, ulong Seed, PlayerToken Token) : ServerMessage;
 
 public sealed record PlayerJoined(int Seat, int Players) : ServerMessage;
 
