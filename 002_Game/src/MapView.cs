@@ -795,7 +795,7 @@ public partial class MapView : Node2D
 
     private void DoResetId()
     {
-        ClientStorage.ResetIdentity();
+        _session!.Token = ClientStorage.ResetIdentity();
         _resetConfirmCenter!.Visible = false;
         // Only the redraw happens here; what the charts show comes from the storage calls that
         // follow.

@@ -65,6 +65,11 @@ public sealed class OnlineTests : UserDirTest, IDisposable
     public void SavedRoomIsOfferedForReconnectWhileItLivesAndForgottenOnceGone()
     {
         var first = Game();
+        // Online play after a reset goes under the new id, which is the one a restart offers back.
+        first.Run("press Scores");
+        first.Run("press Reset ID");
+        first.Run("press Delete data");
+        first.Run("press Close");
         first.Run("press Host");
         string code = Regex.Match(Until(first, "you are seat 0"), "Room (\\w+) —").Groups[1].Value;
         first.Run("press Start");
