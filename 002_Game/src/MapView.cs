@@ -909,6 +909,7 @@ public partial class MapView : Node2D
     private void BeginOnline(string action, string? code, int seat = 0)
     {
         _online = true;
+        _suppressReject = false;   // a new connection: rejects on it are never our withdrawal's
         _startButton!.Visible = false;
         Fire(action == "create" ? LobbyEvent.Host : (action == "rejoin" ? LobbyEvent.Reconnect : LobbyEvent.Join));
         _session!.Begin(action, code, seat);
@@ -922,6 +923,7 @@ public partial class MapView : Node2D
     private void OnGoToWar()
     {
         _online = true;
+        _suppressReject = false;
         _startButton!.Visible = false;
         _warView = null;
         _warQueuedNode = null;
@@ -1021,7 +1023,8 @@ public partial class MapView : Node2D
         if (_lobbyState == LobbyState.InWar && !_battleActive && _warQueuedNode is int queued)
         {
             // The server may reject the withdrawal, for example when the battle has already begun;
-            // the flag swallows exactly one reject so no error appears in the lobby.
+            // the flag swallows that one reject until the next connection begins, so no error appears
+            // in the lobby.
             _suppressReject = true;       // a reject of our own withdrawal: say nothing
             _session!.Send(new ProposeWarCommand(new Dequeue(queued, _warHuman)));
         }

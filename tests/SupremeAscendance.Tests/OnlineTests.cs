@@ -116,6 +116,9 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         for (var until = DateTime.Now.AddSeconds(5); present != 1 && DateTime.Now < until;) other.Process();
         Assert.Equal(1, present);
         other.Close();
+        game.Run("type NOPE1");
+        game.Run("press Join");
+        Until(game, "✗ no room NOPE1");
         game.Run("press Go to war");
         Until(game, "Tap a glowing frontier node");
 
