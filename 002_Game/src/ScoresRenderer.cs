@@ -55,7 +55,7 @@ public sealed class ScoresRenderer
             float y = Y(v);
             canvas.DrawLine(new Vector2(left, y), new Vector2(right, y), Grid, 1f);
             canvas.DrawString(font, new Vector2(area.Position.X + 8, y + captionSize * 0.35f),
-                ((int)v).ToString(), HorizontalAlignment.Left, -1, captionSize, Mut);
+                v.ToString("G3"), HorizontalAlignment.Left, -1, captionSize, Mut);
         }
 
         // The line itself; a point the player did not win simply interrupts it.

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using SupremeAscendance.Core.Cognitive;
 using SupremeAscendance.Game;
 using Xunit;
 
@@ -122,6 +123,12 @@ public sealed class GameTests : UserDirTest
         host.Run("press Delete data");
         Assert.Contains("No games yet", host.Run("screen"));
         Assert.Empty(ClientStorage.LoadProfiles(ClientStorage.Token()));
+
+        // The fatigue view scales its axis to the player's slopes, so its labels keep their fractions.
+        var tired = new CognitiveProfile(DomainScore.NA, DomainScore.NA, DomainScore.NA, null, new FatigueProfile(0.5, null));
+        ClientStorage.AppendProfile(ClientStorage.Token(), new ProfileRecord(1, GameMode.PveSolo, tired));
+        host.Run("press View");
+        Assert.Contains("\"0.5\"", host.Run("screen"));
     }
 
     private static GameHost Solo(string consent)
