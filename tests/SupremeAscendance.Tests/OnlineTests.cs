@@ -142,7 +142,8 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         var game = Game();
         game.Run("press Host");
         Until(game, "you are seat 0");
-        game.Run("wait 0.3");
+        // The cohort comes back once the server has taken the upload, up to five seconds later on a busy machine.
+        for (int i = 0; i < 50 && ClientStorage.LoadCohort() == null; i++) game.Run("wait 0.1");
         Assert.Equal(1, ClientStorage.UploadedCount());
         Assert.NotNull(ClientStorage.LoadCohort());
 
