@@ -84,9 +84,9 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         int seat = -1, joins = 0;
         var guest = new OnlineSession(_server.Play, 3) { Joined = (_, _, s, _) => (seat, joins) = (s, joins + 1) };
         guest.Begin("join", code, 0);
-        for (var until = DateTime.Now.AddSeconds(5); joins < 1 && DateTime.Now < until;) guest.Process();
+        Pump(guest, () => joins == 1);
         guest.Begin("rejoin", code, seat);
-        for (var until = DateTime.Now.AddSeconds(5); joins < 2 && DateTime.Now < until;) guest.Process();
+        Pump(guest, () => joins == 2);
         Assert.Equal(2, joins);
         guest.Close();
 
@@ -113,7 +113,7 @@ public sealed class OnlineTests : UserDirTest, IDisposable
         int present = 0;
         var other = new OnlineSession(_server.Play, 3) { Token = new PlayerToken("other"), WarRefreshed = (_, p) => present = p };
         other.Begin("war", null!, 0);
-        for (var until = DateTime.Now.AddSeconds(5); present != 1 && DateTime.Now < until;) other.Process();
+        Pump(other, () => present == 1);
         Assert.Equal(1, present);
         other.Close();
         game.Run("type NOPE1");
@@ -216,6 +216,12 @@ public sealed class OnlineTests : UserDirTest, IDisposable
     {
         Environment.SetEnvironmentVariable("SUPREME_SERVER_URL", server.Play);
         Environment.SetEnvironmentVariable("SUPREME_VERSION_URL", server.Http + "/version.json");
+    }
+
+    /// <summary>Processes <paramref name="session"/> until <paramref name="done"/>, for up to five seconds.</summary>
+    private static void Pump(OnlineSession session, Func<bool> done)
+    {
+        for (var until = DateTime.Now.AddSeconds(5); !done() && DateTime.Now < until;) session.Process();
     }
 
     private static GameHost Game()
