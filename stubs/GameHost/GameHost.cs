@@ -1,4 +1,4 @@
-// The host example: does the Godot engine's part for the game in 002_Game/src, on the Godot stand-in.
+// The host example: does the Godot engine's part for the game in SupremeAscendance/src, on the Godot stand-in.
 // MapView is the root scene; typed lines on standard input are the player's devices; frames run at 60
 // per game second, and only while a command asks for time.
 using System;

@@ -1,6 +1,6 @@
 // Stand-in for the Godot engine: FileAccess and DirAccess over real files. user:// is the folder
 // GODOT_USER_DIR names (default: the folder Godot uses for a project named SupremeAscendance);
-// res:// is 002_Game/, found upward from where the program runs.
+// res:// is SupremeAscendance/, found upward from where the program runs.
 namespace Godot;
 
 internal static class ProjectPaths
@@ -13,7 +13,7 @@ internal static class ProjectPaths
         {
             for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
             {
-                var game = Path.Combine(dir.FullName, "002_Game");
+                var game = Path.Combine(dir.FullName, ProjectName);
                 if (Directory.Exists(game))
                 {
                     return game;
