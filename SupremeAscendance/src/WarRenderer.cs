@@ -19,8 +19,7 @@ public sealed class WarRenderer
 
     public void Draw(CanvasItem canvas, WarView view, int myQueuedNode, bool iHostMyNode, int present)
     {
-        var viewport = canvas.GetViewportRect();
-        Vector2 size = viewport.Size;
+        Vector2 size = canvas.GetViewportRect().Size;
         canvas.DrawRect(new Rect2(Vector2.Zero, size), Background);
         // The background is always cleared first, so a null view still draws an empty screen.
         if (view == null) return;
@@ -74,7 +73,7 @@ public sealed class WarRenderer
         }
 
         LayoutRect header = layout.Header;
-        int textSize2 = (int)(header.Height * 0.34f);
+        int statusTextSize = (int)(header.Height * 0.34f);
         // The order matters: a winner overrides any queue state, and a negative myQueuedNode means
         // nothing is queued.
         string status = view.Winner is Faction w
@@ -84,7 +83,7 @@ public sealed class WarRenderer
                 : "Tap a glowing frontier node to queue.";
         canvas.DrawMultilineString(font,
             new Vector2(size.X * 0.04f, header.Y + header.Height * 0.5f),
-            status, HorizontalAlignment.Left, size.X * 0.92f, textSize2, -1, TextColor);
+            status, HorizontalAlignment.Left, size.X * 0.92f, statusTextSize, -1, TextColor);
 
         // The idle count is hidden once there is a winner or no one is present; queued is summed
         // over all nodes, so for example 5 present and 3 queued shows 2 not queued.
@@ -92,11 +91,11 @@ public sealed class WarRenderer
         {
             int queued = 0;
             foreach (var n in nodes) queued += n.Queued;
-            int idle = (int)(header.Height * 0.28f);
+            int countTextSize = (int)(header.Height * 0.28f);
             canvas.DrawString(font,
                 new Vector2(size.X * 0.5f, header.Y + header.Height * 0.5f),
                 $"{present} in war · {present - queued} not queued",
-                HorizontalAlignment.Right, size.X * 0.46f, idle, TextColor);
+                HorizontalAlignment.Right, size.X * 0.46f, countTextSize, TextColor);
         }
     }
 }

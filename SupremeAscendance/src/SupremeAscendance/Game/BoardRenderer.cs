@@ -171,7 +171,7 @@ public sealed class BoardRenderer
     /// The concluded state, drawn over the whole frame: a veil, the verdict and how to go on.
     /// </summary>
     private static void DrawBanner(CanvasItem canvas, BoardView view, ScreenLayout layout, int mySeat, bool online,
-        Font font, Vector2 v)
+        Font font, Vector2 viewport)
     {
         if (!view.IsOver)
         {
@@ -179,7 +179,7 @@ public sealed class BoardRenderer
         }
 
         // A veil over the finished board, then the verdict and the way back.
-        canvas.DrawRect(new Rect2(Vector2.Zero, v), new Color(0.04f, 0.05f, 0.08f, 0.66f));
+        canvas.DrawRect(new Rect2(Vector2.Zero, viewport), new Color(0.04f, 0.05f, 0.08f, 0.66f));
 
         string verdict;
         Color verdictColor;
@@ -204,11 +204,11 @@ public sealed class BoardRenderer
         var width = font.GetStringSize(verdict, HorizontalAlignment.Left, -1, verdictSize).X;
         // The sub-line sits one verdict font size below the verdict; both are centred by half the
         // spare width, e.g. a 300-pixel verdict on a 1000-pixel view starts at x = 350.
-        var center = v.Y * 0.46f;
-        canvas.DrawString(font, new Vector2((v.X - width) * 0.5f, center), verdict,
+        var center = viewport.Y * 0.46f;
+        canvas.DrawString(font, new Vector2((viewport.X - width) * 0.5f, center), verdict,
             HorizontalAlignment.Left, -1, verdictSize, verdictColor);
         var subWidth = font.GetStringSize(sub, HorizontalAlignment.Left, -1, subSize).X;
-        canvas.DrawString(font, new Vector2((v.X - subWidth) * 0.5f, center + verdictSize), sub,
+        canvas.DrawString(font, new Vector2((viewport.X - subWidth) * 0.5f, center + verdictSize), sub,
             HorizontalAlignment.Left, -1, subSize, HintColor);
     }
 
@@ -218,15 +218,15 @@ public sealed class BoardRenderer
     {
         // The header region: content and outlines live inside the header bounds.
         var band = layout.Header;
-        var fontSize = band.Height * 0.47f;
-        // Two rows share the header, so each row is about half the header font size: for a
-        // 100-pixel header, fontSize is 47 and rowH is 24.
-        var rowH = (int)(fontSize * 0.52f);
+        var rowH = band.Height * 0.47f;
+        // Two rows share the header, and the text is about half a row high: for a 100-pixel
+        // header, rowH is 47 and fontSize is 24.
+        var fontSize = (int)(rowH * 0.52f);
         var baseline = band.Y + band.Height * 0.04f;
 
         // Three groups: (1) whose turn and the board state, (2) the last engagement or a message,
         // (3) your team's seats at the right edge.
-        var engagement = rowH * 1.4f;
+        var engagement = fontSize * 1.4f;
         var gap = band.Height * 0.8f;
         var mark = PlayerPalette[view.CurrentPlayer % PlayerPalette.Length];
         // The current seat is tagged "(you)" when it is this client; otherwise offline seats are
@@ -234,7 +234,7 @@ public sealed class BoardRenderer
         var youTag = view.CurrentPlayer == mySeat ? " (you)" : online ? "" : " AI";
         var groupTop = band.Y + band.Height * 0.07f;
         var groupH = band.Height * 0.86f;
-        var padX = rowH * 0.6f;
+        var padX = fontSize * 0.6f;
 
         // A thin frame per group, inset from the band edges and wrapping exactly the group's content.
         void Outline(float x0, float x1)
@@ -247,14 +247,14 @@ public sealed class BoardRenderer
         var x = left;
 
         // Turn, always visible.
-        x += DrawTable(canvas, font, x, baseline, fontSize, rowH, new[]
+        x += DrawTable(canvas, font, x, baseline, rowH, fontSize, new[]
         {
             ("Player", $"P{view.CurrentPlayer + 1}{youTag}", mark),
             ("Phase", view.Phase.ToString(), TextColor)
         }) + engagement;
 
         // Board state.
-        x += DrawTable(canvas, font, x, baseline, fontSize, rowH, new[]
+        x += DrawTable(canvas, font, x, baseline, rowH, fontSize, new[]
         {
             ("Turn", view.Turn.ToString(), TextColor),
             ("Reinf", view.PendingReinforcements.ToString(), TextColor)
@@ -268,18 +268,18 @@ public sealed class BoardRenderer
         // An empty message means there is none; a non-empty one replaces the battle summary.
         if (message.Length > 0)
         {
-            canvas.DrawString(font, new Vector2(x, baseline + fontSize * 0.72f), message,
-                HorizontalAlignment.Left, -1, rowH, BattleColor);
-            Outline(engagementStart, x + font.GetStringSize(message, HorizontalAlignment.Left, -1, rowH).X);
+            canvas.DrawString(font, new Vector2(x, baseline + rowH * 0.72f), message,
+                HorizontalAlignment.Left, -1, fontSize, BattleColor);
+            Outline(engagementStart, x + font.GetStringSize(message, HorizontalAlignment.Left, -1, fontSize).X);
         }
         else if (lastFrom >= 0)
         {
-            x += DrawTable(canvas, font, x, baseline, fontSize, rowH, new[]
+            x += DrawTable(canvas, font, x, baseline, rowH, fontSize, new[]
             {
                 ("Move", $"{lastFrom} → {lastTo}", TextColor),
                 ("Result", captured ? "Captured" : "Clash", captured ? mark : TextColor)
             }) + engagement;
-            x += DrawTable(canvas, font, x, baseline, fontSize, rowH, new[]
+            x += DrawTable(canvas, font, x, baseline, rowH, fontSize, new[]
             {
                 ("Defender", $"−{defLoss}", BattleColor),
                 ("Attacker", $"−{atkLoss}", BattleColor)
@@ -303,26 +303,26 @@ public sealed class BoardRenderer
         var pitch = badgeR * 2.4f;
         var badgeY = band.Y + band.Height * 0.5f;
         var badgesRight = band.Right - band.Height * 0.3f;
-        // Badges are placed from the right edge inward: badgesSpan is the first badge's centre,
+        // Badges are placed from the right edge inward: firstBadgeX is the first badge's centre,
         // with each next one a pitch further right. With three mates, radius 30 and pitch 72, the
         // first centre is 174 pixels left of the rightmost one.
-        var badgesSpan = badgesRight - badgeR - (mates.Count - 1) * pitch;
+        var firstBadgeX = badgesRight - badgeR - (mates.Count - 1) * pitch;
         // With a single mate there is no label, and the frame starts at the badge's left edge.
-        var youLabelX = badgesSpan - badgeR;
+        var youLabelX = firstBadgeX - badgeR;
         if (mates.Count > 1)
         {
             var teamFont = (int)(band.Height * 0.26f);
             var labelSize = font.GetStringSize("your team", HorizontalAlignment.Left, -1, teamFont);
-            youLabelX = badgesSpan - badgeR - badgeR * 0.6f - labelSize.X;
+            youLabelX = firstBadgeX - badgeR - badgeR * 0.6f - labelSize.X;
             canvas.DrawString(font, new Vector2(youLabelX, badgeY + labelSize.Y * 0.34f), "your team",
                 HorizontalAlignment.Left, -1, teamFont, HintColor);
         }
 
-        Outline(youLabelX, badgesSpan + (mates.Count - 1) * pitch + badgeR);
+        Outline(youLabelX, firstBadgeX + (mates.Count - 1) * pitch + badgeR);
         for (var i = 0; i < mates.Count; ++i)
         {
             var p = mates[i];
-            var center = new Vector2(badgesSpan + i * pitch, badgeY);
+            var center = new Vector2(firstBadgeX + i * pitch, badgeY);
             canvas.DrawCircle(center, badgeR, PlayerPalette[p % PlayerPalette.Length]);
             if (p == mySeat)
             {
