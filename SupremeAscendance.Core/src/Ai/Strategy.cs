@@ -138,12 +138,12 @@ internal sealed class MonteCarloSearch : ISearch
         var baseSeed = RolloutSeed(view);
 
         // The budget that used to size the rollouts is spent across the candidates instead, so adding a move to a phase's enumeration makes that decision shallower rather than slower.
-        var rollouts = System.Math.Clamp(
-            config.WorkCap / System.Math.Max(1, candidates.Count * System.Math.Max(1, config.Horizon)), 1, config.Rollouts);
+        var rollouts = Math.Clamp(
+            config.WorkCap / Math.Max(1, candidates.Count * Math.Max(1, config.Horizon)), 1, config.Rollouts);
 
         // The greedy score is kept as a prior: a playout that cannot distinguish two candidates should fall back on what the personality already liked, not on enumeration order.
         var greedy = GreedySearch.Instance.Choose(view, personality, AiConfig.Default);
-        var greedyIndex = System.Math.Max(0, candidates.IndexOf(greedy));
+        var greedyIndex = Math.Max(0, candidates.IndexOf(greedy));
         var best = greedy;
         var bestValue = RolloutValue(view, candidates[greedyIndex], greedyIndex, policies, personality, me, config.Horizon, rollouts, baseSeed);
 
@@ -177,8 +177,8 @@ internal sealed class MonteCarloSearch : ISearch
         for (var r = 0; r < rollouts; r++)
         {
             // The rollout's dice come from the position, the candidate, and the rollout index; none of them is this machine's clock.
-            var responses = view.State with { CombatRng = Mix(baseSeed, (ulong)candidateIndex, (ulong)r) };
-            var result = Engine.Reduce(responses, candidate);
+            var rolloutStart = view.State with { CombatRng = Mix(baseSeed, (ulong)candidateIndex, (ulong)r) };
+            var result = Engine.Reduce(rolloutStart, candidate);
             // A rejected rollout adds nothing. If every rollout is rejected, the value is negative
             // infinity, which never beats the current best.
             if (!result.Accepted)
@@ -195,13 +195,13 @@ internal sealed class MonteCarloSearch : ISearch
     /// <summary>The searching seat plays its own personality without search, so a rollout does not search again; every other seat plays the aggressive personality.</summary>
     static IStrategy[] RolloutPolicies(PlayerView view, SearchStrategy personality, int me)
     {
-        var search = personality.WithConfig(AiConfig.Default);
+        var unsearched = personality.WithConfig(AiConfig.Default);
         var vanilla = new AggressiveStrategy();
 
         // Rollouts replay every seat, so the array is sized by players and indexed by seat.
         var policies = new IStrategy[view.Players.Count];
         for (var p = 0; p < policies.Length; p++)
-            policies[p] = p == me ? search : vanilla;
+            policies[p] = p == me ? unsearched : vanilla;
         return policies;
     }
 

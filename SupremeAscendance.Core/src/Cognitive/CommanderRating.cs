@@ -18,11 +18,10 @@ public static class CommanderRating
     public static double? Of(CognitiveProfile profile, IDomainReference reference)
     {
         var vals = new List<double>();
-        double p;
         foreach (var d in new[] { CognitiveDomain.Risk, CognitiveDomain.Spatial, CognitiveDomain.Planning })
         {
             var s = profile.Domain(d);
-            if (s.Measured && reference.Percentile(d, s) is { } pr) { p = pr; vals.Add(p); }
+            if (s.Measured && reference.Percentile(d, s) is { } p) vals.Add(p);
         }
         // Average throws on an empty list, hence the null.
         return vals.Count == 0 ? null : vals.Average();

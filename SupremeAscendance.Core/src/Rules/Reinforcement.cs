@@ -6,18 +6,18 @@ internal static class Reinforcement
 {
     public static int Compute(GameState state, int player)
     {
-        int cities = 0;
+        int owned = 0;
         foreach (TerritoryState t in state.Territories)
         {
             if (t.Owner == player)
             {
-                cities++;
+                owned++;
             }
         }
 
         // Integer division floors the share before the minimum applies: 11 territories with
         // divisor 3 give 3.
-        int points = Math.Max(state.Config.MinReinforcement, cities / state.Config.ReinforcementDivisor);
+        int points = Math.Max(state.Config.MinReinforcement, owned / state.Config.ReinforcementDivisor);
 
         AllianceId alliance = state.Players[player].Alliance;
         int bonus = 0;

@@ -31,7 +31,7 @@ public readonly record struct ScreenLayout(LayoutRect Header, LayoutRect Board, 
         var mid = height - header - controlsH;
         // For 400x800 the header is 72, controls 160 and mid 568, giving a 400 square board at (0,
         // 156).
-        var square = System.Math.Max(0f, System.Math.Min(width, mid));
+        var square = Math.Max(0f, Math.Min(width, mid));
         var x = (width - square) * 0.5f;
         var y = header + ((mid - square) * 0.5f);
         return new ScreenLayout(
@@ -48,7 +48,7 @@ public readonly record struct ScreenLayout(LayoutRect Header, LayoutRect Board, 
         var left = width - right;
         // For 1000x500 the header is 45, below 455 and left 800, giving a 455 square board at
         // (172.5, 45).
-        var square = System.Math.Max(0f, System.Math.Min(below, left));
+        var square = Math.Max(0f, Math.Min(below, left));
         var x = (left - square) * 0.5f;
         var y = header + ((below - square) * 0.5f);
         return new ScreenLayout(

@@ -8,5 +8,5 @@ public static class WarSeeds
     /// Node + 1 keeps node 0 from yielding the bare war seed; wrapping multiplication is intended.
     /// </summary>
     public static ulong ForBattle(ulong warSeed, int node) =>
-        unchecked((ulong)warSeed ^ (0x9E3779B97F4A7C15UL * (ulong)(node + 1)));
+        unchecked(warSeed ^ (0x9E3779B97F4A7C15UL * (ulong)(node + 1)));
 }

@@ -32,7 +32,7 @@ public static class WarSetup
 
     // BFS growth from a seed-chosen node — always connected, and the same
     // (map, size, seed) always yields the same set.
-    private static HashSet<int> ConnectedBeachhead(SupremeAscendance.Core.Maps.Map map, int size, ulong seed)
+    private static HashSet<int> ConnectedBeachhead(Map map, int size, ulong seed)
     {
         var rng = new Rng(seed);
         // The modulo has a slight bias toward low indices when the count doesn't divide 2^64; it
