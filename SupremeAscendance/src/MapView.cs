@@ -139,7 +139,7 @@ public partial class MapView : Node2D
         _session.WarSeated = (human, queued, queuedSeat) =>
         {
             _warHuman = human;
-            _warQueuedNode = queued >= 0 ? (int?)queued : null;
+            _warQueuedNode = queued >= 0 ? queued : null;
             _myBattleSeat = queuedSeat;
             // A queued seat of 0 means this player opened the node and is the one who confirms the
             // start; -1 for queued means not queued anywhere.
@@ -583,7 +583,7 @@ public partial class MapView : Node2D
     {
         IReadOnlyList<ProfileRecord> profiles = ClientStorage.LoadProfiles(ClientStorage.Token());
         // Null mode means All, so solo and online games are both charted.
-        GameMode? mode = _selMode == 1 ? GameMode.PveSolo : (_selMode == 2 ? GameMode.Pvp : (GameMode?)null);
+        GameMode? mode = _selMode == 1 ? GameMode.PveSolo : (_selMode == 2 ? GameMode.Pvp : null);
         string modeLabel = _selMode == 1 ? "PvE" : (_selMode == 2 ? "PvP" : "All");
         // The fatigue view uses no reference, so it is scaled to its own data rather than 0–100.
         if (_selTime == 1)
@@ -1174,7 +1174,7 @@ public partial class MapView : Node2D
     /// True when it is this player's turn, a game is live, and they are not waiting on snapshots.
     private bool IsMyTurn()
     {
-        if (_state == null || _state!.Winner != null) return false;
+        if (_state == null || _state.Winner != null) return false;
         // Offline, a null entry in the AI array marks a human seat.
         if (!_online) return _ai![_state.CurrentPlayer] == null;
         // In war battles the lobby state stays at InWar, so an active battle also counts as a
