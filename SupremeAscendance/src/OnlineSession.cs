@@ -10,7 +10,7 @@ using SupremeAscendance.Net;
 /// <summary>
 /// Glue between the menu, the scene, and <see cref="NetClient"/>. Owns the
 /// authoritative GameState so the scene drives it with the same calls it makes
-/// locally — only the input (ships vs. wire) and the clock (poll vs. keypress)
+/// locally — only the input (clicks vs. wire) and the clock (poll vs. keypress)
 /// differ.
 /// </summary>
 public sealed class OnlineSession
@@ -41,8 +41,8 @@ public sealed class OnlineSession
     public Action<bool> Probed;
     public Action<int, int, int> WarSeated;       // human seat, queued node, queued seat
     public Action<WarView, int> WarRefreshed;     // rendered state, seats in the war
-    /// <summary>node, queue (human, ai, contested), and the whole sim — what every
-    /// station needs to agree on the health bar.</summary>
+    /// <summary>node, and the battle's whole state — what every player in that
+    /// battle needs to agree on the board.</summary>
     public Action<int, StateSnapshot> BattleUpdate;
     public Action<Faction, string> WarConcluded;  // winner, next room code
     public Action<ProfileRecord> ProfileReceived;
@@ -193,7 +193,7 @@ public sealed class OnlineSession
     private void OnWarJoined(WarJoined wj)
     {
         // The war layout is fixed: every player in this war needs the identical map,
-        // or a node id would mean a different place on each station.
+        // or a node id would mean a different place on each client.
         _warMap = new MapGenerator().Generate(MapConfig.Default with { Seed = wj.Seed });
         _warHuman = wj.Human;
         WarSeed = wj.Seed;
@@ -204,7 +204,7 @@ public sealed class OnlineSession
     {
         Token = j.Token;
         var map = new MapGenerator().Generate(MapConfig.Default with { Seed = j.Seed });
-        // sortIndex is null: the server derived the order from the seed and stamped it
+        // No alliances are passed: the server derived the order from the seed and stamped it
         // into the first snapshot, which replaces these turn orders anyway.
         _state = GameSetup.Create(map, j.Players, j.Seed, RulesConfig.Default);
         Joined?.Invoke(_state, j.Code, j.Seat, _isHost);

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using Godot;
 using SupremeAscendance.Core.Cognitive;
 
-/// <summary>Draws one cognitive metric over game number: wins on a fixed 0–1 rail,
-/// scores on their natural scale. Pure presentation — the numbers are already real
+/// <summary>Draws one cognitive metric over game number: percentiles on a fixed 0–100
+/// rail, fatigue slopes on their natural scale. Pure presentation — the numbers are already real
 /// by the time they reach here; this never makes one up.</summary>
 public sealed class ScoresRenderer
 {
@@ -44,8 +44,8 @@ public sealed class ScoresRenderer
             ? left + (right - left) * i / (series.Count - 1)
             : (left + right) / 2;
 
-        // The opponent's range, drawn behind the line so a score can be read against
-        // what was achievable rather than in isolation.
+        // The expected band, drawn behind the line so a score can be read against
+        // the reference's usual range rather than in isolation.
         if (band is var (low, high))
             canvas.DrawRect(new Rect2(left, Y(high), right - left, Y(low) - Y(high)), Band);
 
@@ -58,7 +58,7 @@ public sealed class ScoresRenderer
                 v.ToString("G3"), HorizontalAlignment.Left, -1, captionSize, Mut);
         }
 
-        // The line itself; a point the player did not win simply interrupts it.
+        // The line itself; a point with no value simply interrupts it.
         Vector2? previous = null;
         for (int i = 0; i < series.Count; i++)
         {

@@ -4,12 +4,11 @@ using SupremeAscendance.Core.Maps;
 using SupremeAscendance.Core.Rules;
 
 /// <summary>
-/// A cross-run statistics engine: per-domain mean/stddev over the corpus (the
-/// "score the magnitudes" half of the foundation), with the engine concerns —
-/// analyze-and-aggregate, a query-able population record. It accumulates from
-/// BOTH seams: analysis flows through (the analyzed profile joins the population),
-/// and <see cref="Ingest"/> takes live beings experience directly — no replay
-/// needed. This completes the vertical: the live self-model feeds the overall.
+/// A cross-run statistics engine: per-domain mean/stddev over the corpus, with the
+/// engine concerns — analyze-and-aggregate, a query-able population record. It
+/// accumulates two ways: analysis flows through (the analyzed profile joins the
+/// population), and <see cref="Ingest"/> takes a live player's profile directly —
+/// no replay needed.
 ///
 /// Thread-safe (the live ingest path is concurrent); it decorates the pure
 /// query engine, so the per-run analysis stay pure and parallel — only the
@@ -30,7 +29,7 @@ public sealed class CohortStatistics : ICognitiveStatistics
         var profiles = _inner.Analyze(map, config, players, seed, log, alliances);
         // Every analysed profile joins the pool, so analysing the same replay twice counts its
         // players twice.
-        foreach (var p in profiles) Ingest(p);   // the seam: analysis feeds the corpus
+        foreach (var p in profiles) Ingest(p);
         return profiles;
     }
 
@@ -43,8 +42,8 @@ public sealed class CohortStatistics : ICognitiveStatistics
         return profiles;
     }
 
-    /// <summary>Accumulate a live being's self-model directly (the live seam) —
-    /// no replay needed: the distributions build from the beings themselves.</summary>
+    /// <summary>Accumulate a live player's profile directly — no replay needed: the
+    /// distributions build from the players themselves.</summary>
     public void Ingest(CognitiveProfile profile)
     {
         // Only the append is locked; analysis runs outside it, so concurrent runs don't block each

@@ -6,7 +6,7 @@ namespace SupremeAscendance.Core.Cognitive;
 
 /// <summary>
 /// The statistical interpretation: reads a match produced by the synthetic AI and derives four cognitive domain
-/// scores (risk, spatial, planning, processing) per player. A port of Score-Scoring.ps1 (v1.3).
+/// scores (risk, spatial, planning, processing) per player.
 ///
 /// Design notes:
 /// <list type="bullet">

@@ -1,6 +1,6 @@
 namespace SupremeAscendance.Core.View;
 
-/// Picking a node by a press that landed near it rather than on it. Pure: no Unity, no clock.
+/// Picking a node by a press that landed near it rather than on it. Pure: no engine, no clock.
 public static class NodePicker
 {
     /// The smallest pick radius, whatever the board's width.

@@ -6,8 +6,8 @@ namespace SupremeAscendance.Core.War;
 public static class WarAi
 {
     /// <summary>
-    /// The human's node with the most neighbours she holds — the ground of his
-    /// most exposed to her. Null when he holds nothing bordering her.
+    /// The human's node with the most AI-held neighbours — the human ground most
+    /// exposed to the AI. Null when the human holds nothing bordering the AI.
     /// </summary>
     public static int? MostExposed(WarState s)
     {
