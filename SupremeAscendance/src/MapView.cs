@@ -611,8 +611,8 @@ public partial class MapView : Node2D
         }
         else
         {
-            // The vs-self reference uses the player's own profiles with the AI anchor as a
-            // fallback; the 3 is passed as given.
+            // The vs-self reference uses the player's own profiles once a domain has 3 measured scores,
+            // with the AI anchor as a fallback.
             reference = new DistributionReference(profiles.Select(r => r.Profile), AiAnchor(), 3);
             refLabel = "vs self";
         }
